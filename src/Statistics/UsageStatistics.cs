@@ -4,7 +4,6 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl.Statistics
     using System.Collections.Generic;
     using System.Linq;
     using NorveVia.UI.Framework.Extensions.Enumerables;
-    using NorveVia.UI.Framework.Extensions.Timespans;
     using NorveVia.UI.Framework.Log;
 
     /// <summary>
