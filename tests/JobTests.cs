@@ -92,26 +92,17 @@ namespace DataAccess.Tests
                 stats.Applications.Select(a => (a.AppId, a.AppName, a.AppPath, a.Uuid, a.Duration, a.StartCount)));
         }
 
-        [Fact]
-        public void ComputerUsageStatisticsLoadTheSessions()
+        [Theory]
+        [InlineData(typeof(ComputerUsageStatistics), 7)]
+        [InlineData(typeof(InternetUsageStatistics), 10)]
+        public void UsageStatisticsLoadTheSessions(Type type, int startHour)
         {
             using var db = WithSampleRows();
-            var stats = new ComputerUsageStatistics();
+            var stats = (UsageStatistics)Activator.CreateInstance(type);
             stats.LoadStatistics("alice", From, To, db.Connect);
             var period = Assert.Single(stats.UsagePeriods);
-            Assert.Equal(("dev-1", At(5, 7), At(5, 11)), (period.Uuid, period.StartTime, period.StopTime));
-            Assert.Equal(TimeSpan.FromHours(4), stats.UsageTime);
-        }
-
-        [Fact]
-        public void InternetUsageStatisticsLoadTheSessions()
-        {
-            using var db = WithSampleRows();
-            var stats = new InternetUsageStatistics();
-            stats.LoadStatistics("alice", From, To, db.Connect);
-            var period = Assert.Single(stats.UsagePeriods);
-            Assert.Equal(("dev-1", At(5, 10), At(5, 11)), (period.Uuid, period.StartTime, period.StopTime));
-            Assert.Equal(TimeSpan.FromHours(1), stats.UsageTime);
+            Assert.Equal(("dev-1", At(5, startHour), At(5, 11)), (period.Uuid, period.StartTime, period.StopTime));
+            Assert.Equal(TimeSpan.FromHours(11 - startHour), stats.UsageTime);
         }
 
         [Fact]

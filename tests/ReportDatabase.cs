@@ -98,7 +98,10 @@ namespace DataAccess.Tests
             long allowed, long blocked) =>
             Insert(WebsiteStatisticsTable, interval, user, domain, categories, allowed, blocked);
 
-        /// <summary>A usage row of the computer, internet or application table.</summary>
+        /// <summary>
+        /// A usage row of the computer, internet or application table; an application's id is the
+        /// length of its name.
+        /// </summary>
         public void AddUsage(string table, string user, DateTime start, DateTime? stop, DateTime lastWork,
             int isValid = 1, string appName = "editor")
         {
