@@ -162,7 +162,8 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
             private Microsoft.Data.Sqlite.SqliteDataReader _reader;
             private FileDownloadEvent _current;
             /// <summary>
-            /// 0 means not started, 1 means reading rows, and -1 (set by Dispose) means finished.
+            /// 0 means not started, 1 means reading rows, and -1 (set by Dispose or at the end of the
+            /// rows) means finished.
             /// Any value other than 0 or 1 makes MoveNext return false.
             /// </summary>
             private int _state;
@@ -302,13 +303,14 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                         
                     // Once the rows run out, everything is released right away, without waiting
                     // for Dispose. Clearing the flags keeps a later Dispose from releasing
-                    // anything a second time.
+                    // anything a second time, and state -1 makes a later MoveNext return false.
                     _readerFinallyNeeded = false;
                     _reader?.Dispose();
                     _queryCommandFinallyNeeded = false;
                     _queryCommand?.Dispose();
                     _connectionFinallyNeeded = false;
                     _connection?.Dispose();
+                    _state = -1;
 
                     return false;
                 }
@@ -640,6 +642,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                             disp1.Dispose();
                         }
 
+                        state = -1;
                         return false;
                     }
                 }
@@ -918,13 +921,15 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                     }
 
                     // At the end of the rows, all resources are released right away in reverse
-                    // order, and the flags are cleared so a later Dispose does nothing.
+                    // order, the flags are cleared so a later Dispose does nothing, and state -1
+                    // makes a later MoveNext return false.
                     _needToFinalizeReader = false;
                     _reader?.Dispose();
                     _needToFinalizeQueryCommand = false;
                     queryCommand?.Dispose();
                     _needToFinalizeConnection = false;
                     _connection?.Dispose();
+                    _state = -1;
 
                     return false;
                 }

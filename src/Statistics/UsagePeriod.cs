@@ -239,14 +239,14 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl.Statistics
                     }
 
                     // At the end of the rows, the resources are released in reverse order of
-                    // creation. The state stays 1 and the null reader makes later calls return
-                    // false.
+                    // creation, and state -1 makes later calls return false.
                     _readerFinallyNeeded = false;
                     _reader?.Dispose();
                     _queryCommandFinallyNeeded = false;
                     _queryCommand?.Dispose();
                     _connectionFinallyNeeded = false;
                     _connection?.Dispose();
+                    _state = -1;
                     return false;
                 }
                 catch
@@ -401,6 +401,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl.Statistics
                     _queryCommand?.Dispose();
                     _connectionFinallyNeeded = false;
                     _connection?.Dispose();
+                    _state = -1;
                     return false;
                 }
                 catch (ObjectDisposedException ex)
