@@ -122,18 +122,18 @@ public sealed class AppControlAppFinishEvent : Event
 		using var reader = querycmd.ExecuteReader();
 		while (reader.Read())
 		{
-			var stopTime = Convert.ToInt64(reader.GetInt64(8));
-			var startTime = Convert.ToInt64(reader.GetInt64(7));
+			var stopTime = reader.GetInt64(8);
+			var startTime = reader.GetInt64(7);
 			var appPath = reader.GetString(6);
 			var appName = reader.GetString(5);
-			var appId = Convert.ToInt64(reader.GetInt64(4));
+			var appId = reader.GetInt64(4);
 			var userName = reader.GetString(2);
 			var uuid = reader.GetString(3);
-			AppControlEndAction action = (AppControlEndAction)Convert.ToInt64(reader.GetInt64(1));
-			Severity severity = (Severity)Convert.ToInt64(reader.GetInt64(11));
-			var tableId = Convert.ToInt64(reader.GetInt64(10));
-			var id = Convert.ToInt64(reader.GetInt64(9));
-			var timestamp = Convert.ToInt64(reader.GetInt64(12));
+			AppControlEndAction action = (AppControlEndAction)reader.GetInt64(1);
+			Severity severity = (Severity)reader.GetInt64(11);
+			var tableId = reader.GetInt64(10);
+			var id = reader.GetInt64(9);
+			var timestamp = reader.GetInt64(12);
 			// Stored times outside 1 to DateTime.MaxValue.Ticks become DateTime.MinValue instead
 			// of throwing, matching FromFileTimeUtcWithCheck.
 			yield return new AppControlAppFinishEvent(
@@ -148,7 +148,7 @@ public sealed class AppControlAppFinishEvent : Event
 					? DateTime.FromFileTimeUtc(timestamp)
 					: DateTime.MinValue
 				,
-				Convert.ToInt64(reader.GetInt64(0))
+				reader.GetInt64(0)
 			);
 		}
 	}

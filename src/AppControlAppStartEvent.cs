@@ -120,17 +120,17 @@ public class AppControlAppStartEvent : Event
 		using var reader = querycmd.ExecuteReader();
 		while (reader.Read())
 		{
-			var startTime = Convert.ToInt64(reader.GetInt64(4));
+			var startTime = reader.GetInt64(4);
 			var appPath = reader.GetString(7);
 			var appName = reader.GetString(6);
-			var appId = Convert.ToInt64(reader.GetInt64(5));
+			var appId = reader.GetInt64(5);
 			var userName = reader.GetString(2);
 			var uuid = reader.GetString(3);
-			AppControlStartAction action = (AppControlStartAction)Convert.ToInt64(reader.GetInt64(1));
-			Severity severity = (Severity)Convert.ToInt64(reader.GetInt64(10));
-			var tableId = Convert.ToInt64(reader.GetInt64(9));
-			var id = Convert.ToInt64(reader.GetInt64(8));
-			var timestamp = Convert.ToInt64(reader.GetInt64(11));
+			AppControlStartAction action = (AppControlStartAction)reader.GetInt64(1);
+			Severity severity = (Severity)reader.GetInt64(10);
+			var tableId = reader.GetInt64(9);
+			var id = reader.GetInt64(8);
+			var timestamp = reader.GetInt64(11);
 			// An out-of-range stored time yields DateTime.MinValue rather than an exception.
 			yield return new AppControlAppStartEvent(
 				startTime > 0 && startTime < DateTime.MaxValue.Ticks
@@ -141,7 +141,7 @@ public class AppControlAppStartEvent : Event
 					? DateTime.FromFileTimeUtc(timestamp)
 					: DateTime.MinValue
 				,
-				Convert.ToInt64(reader.GetInt64(0))
+				reader.GetInt64(0)
 			);
 		}
 	}

@@ -267,7 +267,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
 
                     if ( read )
                     {
-                        long TaskEvent_id = System.Convert.ToInt64(_reader.GetInt64(0));
+                        long TaskEvent_id = _reader.GetInt64(0);
                         // The checked cast throws OverflowException for a value outside int range,
                         // rather than quietly truncating it. A value that fits but has no matching
                         // enum member passes through unchanged.
@@ -483,8 +483,6 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
 
             internal long timestamp;
 
-            internal long v;
-
             internal PersonalInfoControlEvent current;
 
             internal int state;
@@ -611,11 +609,10 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                         recipient = reader.GetString(2);
                         userName = reader.GetString(1);
                         TaskEvent_id = reader.GetInt64(0);
-                        v = System.Convert.ToInt64(timestamp);
-                        current = new PersonalInfoControlEvent((MessageProtocol)checked((int)(System.Convert.ToInt64(protocol))), keyword, personalInfo, recipient, userName,
-                                                 (DA.Severity)checked((int)(System.Convert.ToInt64(severity))), System.Convert.ToInt64(tableId), System.Convert.ToInt64(id),
-                                                 v > 0 && v < System.DateTime.MaxValue.Ticks ? System.DateTime.FromFileTimeUtc(v) : System.DateTime.MinValue,
-                                                 System.Convert.ToInt64(TaskEvent_id));
+                        current = new PersonalInfoControlEvent((MessageProtocol)checked((int)protocol), keyword, personalInfo, recipient, userName,
+                                                 (DA.Severity)checked((int)severity), tableId, id,
+                                                 timestamp > 0 && timestamp < DateTime.MaxValue.Ticks ? DateTime.FromFileTimeUtc(timestamp) : DateTime.MinValue,
+                                                 TaskEvent_id);
                         state = 1;
                         return true;
                     }
@@ -893,7 +890,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                     if ( read )
                     {
                         long timestamp = _reader.GetInt64(9);
-                        long TaskEvent_id = System.Convert.ToInt64(_reader.GetInt64(0));
+                        long TaskEvent_id = _reader.GetInt64(0);
                         WebsiteAction action = (WebsiteAction) checked((int) _reader.GetInt64(1));
                         string url = _reader.GetString(2);
                         string domain = _reader.GetString(3);

@@ -155,7 +155,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl.Statistics
                 var appId = reader.GetInt64(0);
                 // File-time units are 100 ns ticks, so the clipped difference maps directly onto
                 // TimeSpan.FromTicks.
-                yield return new ApplicationUsageStatistics(Convert.ToUInt64(startCount), uuid, TimeSpan.FromTicks(Convert.ToInt64(duration)), Convert.ToInt64(appId), appName, appPath);
+                yield return new ApplicationUsageStatistics(Convert.ToUInt64(startCount), uuid, TimeSpan.FromTicks(Convert.ToInt64(duration)), appId, appName, appPath);
             }
         }
     }

@@ -93,14 +93,14 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl.Statistics
                 object allowedCount = !reader.IsDBNull(1) ? reader.GetValue(1) : null;
                 // Category is read as a non-null integer, and values above int range throw in the
                 // checked cast.
-                Int64 category = reader.GetInt64(0);
+                long category = reader.GetInt64(0);
 
                 // Values with no defined WebsiteCategory member are still cast and kept as they
                 // are.
                 yield return new WebsiteCategoryStatistics(
                     Convert.ToUInt32(blockedCount),
                     Convert.ToUInt32(allowedCount),
-                    (WebsiteCategory)checked((int)Convert.ToInt64(category))
+                    (WebsiteCategory)checked((int)category)
                 );
             }
 
