@@ -457,11 +457,11 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
 
             internal Microsoft.Data.Sqlite.SqliteDataReader reader;
 
-            internal Microsoft.Data.Sqlite.SqliteParameter p;
+            internal Microsoft.Data.Sqlite.SqliteParameter userIdParameter;
 
-            internal Microsoft.Data.Sqlite.SqliteParameter p1;
+            internal Microsoft.Data.Sqlite.SqliteParameter fromParameter;
 
-            internal Microsoft.Data.Sqlite.SqliteParameter p2;
+            internal Microsoft.Data.Sqlite.SqliteParameter toParameter;
 
             internal long TaskEvent_id;
 
@@ -492,46 +492,30 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
             /// the other enumerators, Dispose does not clear them, but the normal end of
             /// enumeration in MoveNext does.
             /// </summary>
-            private bool finally_needed;
+            private bool connectionFinallyNeeded;
 
-            private bool finally_needed1;
+            private bool querycmdFinallyNeeded;
 
-            private bool finally_needed2;
+            private bool readerFinallyNeeded;
 
-            private int this_used;
-
-            internal IDisposable disp;
-
-            internal IDisposable disp1;
+            private int thisUsed;
 
             public void Dispose()
             {
                 state = -1;
-                if (finally_needed2)
+                if (readerFinallyNeeded)
                 {
-                    disp = reader;
-                    if (disp != null)
-                    {
-                        disp.Dispose();
-                    }
+                    reader?.Dispose();
                 }
 
-                if (finally_needed1)
+                if (querycmdFinallyNeeded)
                 {
-                    disp1 = querycmd;
-                    if (disp1 != null)
-                    {
-                        disp1.Dispose();
-                    }
+                    querycmd?.Dispose();
                 }
 
-                if (finally_needed)
+                if (connectionFinallyNeeded)
                 {
-                    disp1 = connection;
-                    if (disp1 != null)
-                    {
-                        disp1.Dispose();
-                    }
+                    connection?.Dispose();
                 }
             }
 
@@ -542,7 +526,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
 
             public IEnumerator<PersonalInfoControlEvent> GetEnumerator()
             {
-                if (System.Threading.Interlocked.CompareExchange(ref this_used, 1, 0) == 0)
+                if (System.Threading.Interlocked.CompareExchange(ref thisUsed, 1, 0) == 0)
                 {
                     return this;
                 }
@@ -569,27 +553,27 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                             break;
                         case 0:
                             connection = connectionFactory();
-                            finally_needed = true;
+                            connectionFinallyNeeded = true;
                             connection.Open();
                             // Both time bounds are exclusive. This query does not filter by
                             // action, so every personal information event for the user in the span
                             // is returned.
-                            querycmd = new Microsoft.Data.Sqlite.SqliteCommand("SELECT *\r\n                                  FROM ParentalControlPersonalInfoControlEvent AS tbl\r\n                                  INNER JOIN TaskEvent AS evt ON tbl.TaskEvent_id = evt.id\r\n                                  WHERE tbl.userName = :_N__9257 AND evt.timestamp > :_N__9258 AND evt.timestamp < :_N__9259", connection);
-                            finally_needed1 = true;
-                            p2 = querycmd.CreateParameter();
-                            p2.ParameterName = "_N__9259";
-                            querycmd.Parameters.Add(p2);
-                            p2.Value = tsTo;
-                            p1 = querycmd.CreateParameter();
-                            p1.ParameterName = "_N__9258";
-                            querycmd.Parameters.Add(p1);
-                            p1.Value = tsFrom;
-                            p = querycmd.CreateParameter();
-                            p.ParameterName = "_N__9257";
-                            querycmd.Parameters.Add(p);
-                            p.Value = userId;
+                            querycmd = new Microsoft.Data.Sqlite.SqliteCommand("SELECT *\r\n                                  FROM ParentalControlPersonalInfoControlEvent AS tbl\r\n                                  INNER JOIN TaskEvent AS evt ON tbl.TaskEvent_id = evt.id\r\n                                  WHERE tbl.userName = :userId AND evt.timestamp > :tsFrom AND evt.timestamp < :tsTo", connection);
+                            querycmdFinallyNeeded = true;
+                            toParameter = querycmd.CreateParameter();
+                            toParameter.ParameterName = "tsTo";
+                            querycmd.Parameters.Add(toParameter);
+                            toParameter.Value = tsTo;
+                            fromParameter = querycmd.CreateParameter();
+                            fromParameter.ParameterName = "tsFrom";
+                            querycmd.Parameters.Add(fromParameter);
+                            fromParameter.Value = tsFrom;
+                            userIdParameter = querycmd.CreateParameter();
+                            userIdParameter.ParameterName = "userId";
+                            querycmd.Parameters.Add(userIdParameter);
+                            userIdParameter.Value = userId;
                             reader = querycmd.ExecuteReader();
-                            finally_needed2 = true;
+                            readerFinallyNeeded = true;
                             break;
                     }
 
@@ -618,26 +602,14 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                     }
                     else
                     {
-                        finally_needed2 = false;
-                        disp = reader;
-                        if (disp != null)
-                        {
-                            disp.Dispose();
-                        }
+                        readerFinallyNeeded = false;
+                        reader?.Dispose();
 
-                        finally_needed1 = false;
-                        disp1 = querycmd;
-                        if (disp1 != null)
-                        {
-                            disp1.Dispose();
-                        }
+                        querycmdFinallyNeeded = false;
+                        querycmd?.Dispose();
 
-                        finally_needed = false;
-                        disp1 = connection;
-                        if (disp1 != null)
-                        {
-                            disp1.Dispose();
-                        }
+                        connectionFinallyNeeded = false;
+                        connection?.Dispose();
 
                         state = -1;
                         return false;
@@ -674,7 +646,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
             /// </summary>
             private void CopyFrom(LoadEnumerable other)
             {
-                this_used = 1;
+                thisUsed = 1;
                 this.userId = other.userId;
                 this.tsFrom = other.tsFrom;
                 this.tsTo = other.tsTo;
