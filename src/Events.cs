@@ -18,7 +18,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
         public FileDownloadEvent ( FileContentCategory contentCategory
                                  , string domain
                                  , string url
-                                 , string @extension
+                                 , string extension
                                  , string filename
                                  , string userName
                                  , DownloadAction action
@@ -38,7 +38,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
             ContentCategory = contentCategory;
             Domain = domain;
             Url = url;
-            Extension = @extension;
+            Extension = extension;
             FileName = filename;
             UserName = userName;
             Action = action;
@@ -267,7 +267,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
 
                     if ( read )
                     {
-                        long TaskEvent_id = _reader.GetInt64(0);
+                        long taskEventId = _reader.GetInt64(0);
                         // The checked cast throws OverflowException for a value outside int range,
                         // rather than quietly truncating it. A value that fits but has no matching
                         // enum member passes through unchanged.
@@ -292,7 +292,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                             tableId: _reader.GetInt64(9),
                             id: _reader.GetInt64(8),
                             timestamp: _reader.GetInt64(11).FromFileTimeUtcWithCheck(),
-                            taskEventId: TaskEvent_id
+                            taskEventId: taskEventId
                         );
 
                         // Setting state 1 lets the next MoveNext skip the setup and go straight to
@@ -463,7 +463,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
 
             internal Microsoft.Data.Sqlite.SqliteParameter toParameter;
 
-            internal long TaskEvent_id;
+            internal long taskEventId;
 
             internal string userName;
 
@@ -592,11 +592,11 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                         personalInfo = reader.GetString(3);
                         recipient = reader.GetString(2);
                         userName = reader.GetString(1);
-                        TaskEvent_id = reader.GetInt64(0);
+                        taskEventId = reader.GetInt64(0);
                         current = new PersonalInfoControlEvent((MessageProtocol)checked((int)protocol), keyword, personalInfo, recipient, userName,
                                                  (DA.Severity)checked((int)severity), tableId, id,
                                                  timestamp > 0 && timestamp < DateTime.MaxValue.Ticks ? DateTime.FromFileTimeUtc(timestamp) : DateTime.MinValue,
-                                                 TaskEvent_id);
+                                                 taskEventId);
                         state = 1;
                         return true;
                     }
@@ -751,7 +751,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
             private bool _needToFinalizeQueryCommand;
             private bool _needToFinalizeReader;
             private Microsoft.Data.Sqlite.SqliteConnection _connection;
-            private Microsoft.Data.Sqlite.SqliteCommand queryCommand;
+            private Microsoft.Data.Sqlite.SqliteCommand _queryCommand;
             private Microsoft.Data.Sqlite.SqliteDataReader _reader;
             private int _state;
             private int _thisUsed;
@@ -791,7 +791,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                 if (_needToFinalizeQueryCommand)
                 {
                     _needToFinalizeQueryCommand = false;
-                    queryCommand?.Dispose();
+                    _queryCommand?.Dispose();
                 }
 
                 if (_needToFinalizeConnection)
@@ -845,12 +845,12 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                                     + "                                    AND evt.timestamp < :_timestampTo\r\n"
                                     + "                                    AND tbl.userName = :_userId\r\n"
                                     + "                                    AND tbl.action > 2";
-                            queryCommand = new Microsoft.Data.Sqlite.SqliteCommand(sql, _connection);
+                            _queryCommand = new Microsoft.Data.Sqlite.SqliteCommand(sql, _connection);
                             _needToFinalizeQueryCommand = true;
-                            queryCommand.Parameters.Add(new Microsoft.Data.Sqlite.SqliteParameter("_userId", _userId));
-                            queryCommand.Parameters.Add(new Microsoft.Data.Sqlite.SqliteParameter("_timestampFrom", _timestampFrom));
-                            queryCommand.Parameters.Add(new Microsoft.Data.Sqlite.SqliteParameter("_timestampTo", _timestampTo));
-                            _reader = queryCommand.ExecuteReader();
+                            _queryCommand.Parameters.Add(new Microsoft.Data.Sqlite.SqliteParameter("_userId", _userId));
+                            _queryCommand.Parameters.Add(new Microsoft.Data.Sqlite.SqliteParameter("_timestampFrom", _timestampFrom));
+                            _queryCommand.Parameters.Add(new Microsoft.Data.Sqlite.SqliteParameter("_timestampTo", _timestampTo));
+                            _reader = _queryCommand.ExecuteReader();
                             _needToFinalizeReader = true;
                             break;
                     }
@@ -862,7 +862,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                     if ( read )
                     {
                         long timestamp = _reader.GetInt64(9);
-                        long TaskEvent_id = _reader.GetInt64(0);
+                        long taskEventId = _reader.GetInt64(0);
                         WebsiteAction action = (WebsiteAction) checked((int) _reader.GetInt64(1));
                         string url = _reader.GetString(2);
                         string domain = _reader.GetString(3);
@@ -883,7 +883,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                             timestamp: timestamp > 0 && timestamp < DateTime.MaxValue.Ticks
                                 ? DateTime.FromFileTimeUtc ( timestamp )
                                 : DateTime.MinValue,
-                            taskEventId: TaskEvent_id
+                            taskEventId: taskEventId
                         );
                         _state = 1;
                         return true;
@@ -895,7 +895,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                     _needToFinalizeReader = false;
                     _reader?.Dispose();
                     _needToFinalizeQueryCommand = false;
-                    queryCommand?.Dispose();
+                    _queryCommand?.Dispose();
                     _needToFinalizeConnection = false;
                     _connection?.Dispose();
                     _state = -1;

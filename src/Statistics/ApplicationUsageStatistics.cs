@@ -80,7 +80,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl.Statistics
             {
                 // Dates before the FILETIME epoch have no file-time value, so they are rejected
                 // here instead of failing inside ToFileTime.
-                if (!(to >= DateTime.FromFileTime(0)))
+                if (to < DateTime.FromFileTime(0))
                     throw new ArgumentOutOfRangeException(nameof(to), to.ToString("u"), "Requested time is out of range");
                 // ToFileTime treats the value as local time and converts it to UTC file time in
                 // 100 ns units, the same unit as the stored columns.
@@ -95,7 +95,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl.Statistics
             }
             else
             {
-                if (!(from >= DateTime.FromFileTime(0)))
+                if (from < DateTime.FromFileTime(0))
                     throw new ArgumentOutOfRangeException(nameof(from), from.ToString("u"), "Requested time is out of range");
                 fromTimestamp = from.ToFileTime();
             }

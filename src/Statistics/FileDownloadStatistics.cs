@@ -36,8 +36,8 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl.Statistics
         {
             // Both bounds are converted, with a range check, into the same file-time units as
             // TaskEvent.timestamp.
-            var _from = from.ToFileTimeWithCheck();
-            var _to = to.ToFileTimeWithCheck();
+            var fromFileTime = from.ToFileTimeWithCheck();
+            var toFileTime = to.ToFileTimeWithCheck();
 
             using (var connection = connectionFactory())
             {
@@ -45,8 +45,8 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl.Statistics
                 // Both bounds are exclusive, so an event stamped exactly at from or to is not
                 // counted. Only rows with action > 0 are counted as blocked.
                 using var command = new SqliteCommand("SELECT COUNT(*) FROM ParentalControlFileDownloadEvent AS tbl\r\n                        INNER JOIN TaskEvent AS evt ON tbl.TaskEvent_id = evt.id\r\n                        WHERE evt.timestamp > :fromFileTime\r\n                          AND evt.timestamp < :toFileTime\r\n                          AND tbl.userName =  :userId\r\n                          AND action > 0", connection);
-                command.Parameters.Add(new SqliteParameter("fromFileTime", _from));
-                command.Parameters.Add(new SqliteParameter("toFileTime", _to));
+                command.Parameters.Add(new SqliteParameter("fromFileTime", fromFileTime));
+                command.Parameters.Add(new SqliteParameter("toFileTime", toFileTime));
                 command.Parameters.Add(new SqliteParameter("userId", userId));
                 // COUNT(*) always returns one row, so the scalar is never NULL. An empty match
                 // gives 0.

@@ -46,8 +46,8 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl.Statistics
         )
         {
             // The bounds are converted into the file-time units used by TaskEvent.timestamp.
-            var _from = from.ToFileTimeWithCheck();
-            var _to = to.ToFileTimeWithCheck();
+            var fromFileTime = from.ToFileTimeWithCheck();
+            var toFileTime = to.ToFileTimeWithCheck();
 
             using (var connection = connectionFactory())
             {
@@ -56,12 +56,9 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl.Statistics
                 // on action.
                 using var command = new SqliteCommand("SELECT COUNT(*) FROM ParentalControlPersonalInfoControlEvent as tbl\r\n                        INNER JOIN TaskEvent AS evt ON tbl.TaskEvent_id = evt.id\r\n                        WHERE evt.timestamp > :fromFileTime\r\n                          AND evt.timestamp < :toFileTime\r\n                          AND tbl.userName = :userId", connection);
                 var p = command.Parameters;
-                var p0 = new SqliteParameter("fromFileTime", _from);
-                p.Add(p0);
-                var p1 = new SqliteParameter("toFileTime", _to);
-                p.Add(p1);
-                var p2 = new SqliteParameter("userId", userId);
-                p.Add(p2);
+                p.Add(new SqliteParameter("fromFileTime", fromFileTime));
+                p.Add(new SqliteParameter("toFileTime", toFileTime));
+                p.Add(new SqliteParameter("userId", userId));
                 // COUNT(*) always yields one row, so an empty match converts to 0.
                 return Convert.ToUInt32(command.ExecuteScalar());
             }

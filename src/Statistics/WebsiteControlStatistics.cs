@@ -42,9 +42,9 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl.Statistics
             Guard.IsNotNullOrEmpty(userId, "The ``NotNullOrEmpty'' contract of parameter ``userId'' has been violated. Parameter name: userId", "userId");
 
             // Only the first row is used. A missing row gives zero counts.
-            var tg = WebsiteActionsStatistics.Load(userId, from, to, connectionFactory).FirstOrDefault();
-            var allowedCount = tg?.AllowedCount ?? 0;
-            var blockedCount = tg?.BlockedCount ?? 0;
+            var totals = WebsiteActionsStatistics.Load(userId, from, to, connectionFactory).FirstOrDefault();
+            var allowedCount = totals?.AllowedCount ?? 0;
+            var blockedCount = totals?.BlockedCount ?? 0;
 
             // Domains and Categories are stored as lazy sequences. Each enumeration queries the
             // database again through connectionFactory, so the factory must stay usable for as
