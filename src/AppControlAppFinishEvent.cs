@@ -134,19 +134,13 @@ public sealed class AppControlAppFinishEvent : Event
 			var tableId = reader.GetInt64(10);
 			var id = reader.GetInt64(9);
 			var timestamp = reader.GetInt64(12);
-			// Stored times outside 1 to DateTime.MaxValue.Ticks become DateTime.MinValue instead
-			// of throwing, matching FromFileTimeUtcWithCheck.
+			// FromFileTimeUtcWithCheck turns stored times outside 1 to DateTime.MaxValue.Ticks into
+			// DateTime.MinValue instead of throwing.
 			yield return new AppControlAppFinishEvent(
-				stopTime > 0 && stopTime < DateTime.MaxValue.Ticks
-					? DateTime.FromFileTimeUtc(stopTime)
-					: DateTime.MinValue
-				, startTime > 0 && startTime < DateTime.MaxValue.Ticks
-					? DateTime.FromFileTimeUtc(startTime)
-					: DateTime.MinValue
+				stopTime.FromFileTimeUtcWithCheck()
+				, startTime.FromFileTimeUtcWithCheck()
 				, appPath, appName, appId, userName, uuid, action, severity, tableId, id
-				, timestamp > 0 && timestamp < DateTime.MaxValue.Ticks
-					? DateTime.FromFileTimeUtc(timestamp)
-					: DateTime.MinValue
+				, timestamp.FromFileTimeUtcWithCheck()
 				,
 				reader.GetInt64(0)
 			);

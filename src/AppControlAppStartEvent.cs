@@ -133,13 +133,9 @@ public class AppControlAppStartEvent : Event
 			var timestamp = reader.GetInt64(11);
 			// An out-of-range stored time yields DateTime.MinValue rather than an exception.
 			yield return new AppControlAppStartEvent(
-				startTime > 0 && startTime < DateTime.MaxValue.Ticks
-					? DateTime.FromFileTimeUtc(startTime)
-					: DateTime.MinValue
+				startTime.FromFileTimeUtcWithCheck()
 				, appPath, appName, appId, userName, uuid, action, severity, tableId, id
-				, timestamp > 0 && timestamp < DateTime.MaxValue.Ticks
-					? DateTime.FromFileTimeUtc(timestamp)
-					: DateTime.MinValue
+				, timestamp.FromFileTimeUtcWithCheck()
 				,
 				reader.GetInt64(0)
 			);

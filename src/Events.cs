@@ -595,7 +595,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                         taskEventId = reader.GetInt64(0);
                         current = new PersonalInfoControlEvent((MessageProtocol)checked((int)protocol), keyword, personalInfo, recipient, userName,
                                                  (DA.Severity)checked((int)severity), tableId, id,
-                                                 timestamp > 0 && timestamp < DateTime.MaxValue.Ticks ? DateTime.FromFileTimeUtc(timestamp) : DateTime.MinValue,
+                                                 timestamp.FromFileTimeUtcWithCheck(),
                                                  taskEventId);
                         state = 1;
                         return true;
@@ -880,9 +880,7 @@ namespace NorveVia.Draveza.UI.Reports.DataAccess.ParentalControl
                             severity: (DA.Severity) checked((int) _reader.GetInt64(8)),
                             tableId: tableId,
                             id: id,
-                            timestamp: timestamp > 0 && timestamp < DateTime.MaxValue.Ticks
-                                ? DateTime.FromFileTimeUtc ( timestamp )
-                                : DateTime.MinValue,
+                            timestamp: timestamp.FromFileTimeUtcWithCheck(),
                             taskEventId: taskEventId
                         );
                         _state = 1;
